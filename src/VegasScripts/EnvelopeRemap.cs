@@ -40,7 +40,7 @@ namespace VegasScripts
                 // Halving against the track gain maximum, e.g. combined 3.0 becomes 1.5.
                 fcpVolume = fcpVolume / trackVolumeGainMax;
             }
-            else if (audioConvertionType == ConvertAudioLevels.KeepCurrent && fcpVolume > FCPAudioLevelMaxValue)
+            else if (audioConvertionType == ConvertAudioLevels.CutOffHigher && fcpVolume > FCPAudioLevelMaxValue)
             {
                 if (log != null)
                 {

@@ -1,4 +1,3 @@
-using ProjectInterchange.Errors;
 using ProjectInterchange.Resources.Fcp7Export;
 using ProjectInterchange.Resources.FcpXExport;
 using ScriptPortal.Vegas;

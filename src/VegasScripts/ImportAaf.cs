@@ -269,7 +269,7 @@ namespace VegasScripts
                                 }
                                 else
                                 { // map to left/right
-                                    (trackEv as AudioEvent).Channels = ChannelRemapping.LeftRight;
+                                    (trackEv as AudioEvent).Channels = AudioTrackChannels.Stereo;
                                 }
                             }
                         }

@@ -5,6 +5,8 @@ using ProjectInterchange.Resources.FcpXExport;
 using ProjectInterchange.Resources.ProToolsExport;
 using ScriptPortal.Vegas;
 using AafWriterWrapper;
+using MediaComposerExtensions;
+using Track = AafWriterWrapper.Track;
 
 namespace VegasScripts
 {

@@ -7,7 +7,6 @@ using ProjectInterchange.Resources.Fcp7Export;
 using ProjectInterchange.Resources.FcpXExport;
 using ProjectInterchange.Resources.ProToolsExport;
 using ScriptPortal.Vegas;
-using VegasScripts.Properties;
 using Media = ScriptPortal.Vegas.Media;
 
 namespace VegasScripts

@@ -5,6 +5,7 @@ using ScriptPortal.Vegas;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using ScriptPortal.MediaSoftware;
 using ScriptPortal.MediaSoftware.Archive;
 using ProjectInterchange.Resources.Export;
 using ProjectInterchange.Resources.Import;

@@ -119,6 +119,14 @@ namespace VegasScripts
         }
 
         /// <summary>
+        /// Determine if media is itself a project file of the host (.veg)
+        /// </summary>
+        public static bool IsNestedProject(Media media)
+        {
+            return Path.GetExtension(media.FilePath).ToLower() == ".veg";
+        }
+
+        /// <summary>
         /// Check if media is a quicktime movie
         /// </summary>
         /// <param name="filePath">Full path to a media file</param>
