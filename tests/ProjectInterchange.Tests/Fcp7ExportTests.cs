@@ -1,10 +1,14 @@
 using System.IO;
+using System.Linq;
 using System.Xml;
 using ScriptPortal.MediaSoftware;
 using ScriptPortal.MediaSoftware.Archive;
 using ScriptPortal.Vegas;
 using VegasScripts;
 using Xunit;
+
+// The archive library's steps keep their state in statics, as the host's do.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ProjectInterchange.Tests
 {
@@ -34,6 +38,59 @@ namespace ProjectInterchange.Tests
             Assert.Equal("5", clip["in"].InnerText);
             Assert.Equal("30", clip["out"].InnerText);
             Assert.Equal(VegasCommon.GetExportPath(video), doc.SelectSingleNode("//file[pathurl]/pathurl").InnerText);
+        }
+
+        /// <summary>
+        /// Two video events that crossfade (the second fades out), a stereo audio event, a marker
+        /// and a region, exported through the registered archive type as the archive command runs it.
+        /// </summary>
+        [Fact]
+        public void ArchiveTypeExportsTransitionsChannelsAndMarkers()
+        {
+            Vegas vegas = new Vegas();
+            Project project = TestMedia.NewProject(vegas);
+            Media media = project.MediaPool.AddMedia(TestMedia.Video());
+            Track videoTrack = TestMedia.AddTrack(project, MediaType.Video);
+            TrackEvent first = TestMedia.AddEvent(videoTrack, media.GetVideoStreamByIndex(0), 0, 50);
+            TrackEvent second = TestMedia.AddEvent(videoTrack, media.GetVideoStreamByIndex(0), 40, 60, 20);
+            first.FadeOut.Length = ProjectTimecode.FromFrames(project, 10);
+            second.FadeIn.Length = ProjectTimecode.FromFrames(project, 10);
+            second.FadeOut.Length = ProjectTimecode.FromFrames(project, 15);
+            TestMedia.AddEvent(TestMedia.AddTrack(project, MediaType.Audio), media.GetAudioStreamByIndex(0), 0, 50);
+            project.Markers.Add(new Marker(ProjectTimecode.FromFrames(project, 20), "M"));
+            project.Regions.Add(new Region(ProjectTimecode.FromFrames(project, 30), ProjectTimecode.FromFrames(project, 15), "R"));
+            string output = Path.Combine(TestMedia.NewFolder(), "cross.xml");
+
+            XmlDocument doc = Archive(vegas, "fcp7", output);
+
+            XmlElement[] items = doc.SelectNodes("//sequence/media/video/track/*[self::clipitem or self::transitionitem]").Cast<XmlElement>().ToArray();
+            Assert.Equal(new[] { "clipitem", "transitionitem", "clipitem", "transitionitem" }, items.Select(e => e.Name));
+            Assert.Equal(new[] { "0", "-1" }, new[] { items[0]["start"].InnerText, items[0]["end"].InnerText });
+            Assert.Equal(new[] { "40", "50", "center" }, new[] { items[1]["start"].InnerText, items[1]["end"].InnerText, items[1]["alignment"].InnerText });
+            Assert.Equal("Cross Dissolve", items[1].SelectSingleNode("effect/name").InnerText);
+            Assert.Equal(new[] { "-1", "-1", "20" }, new[] { items[2]["start"].InnerText, items[2]["end"].InnerText, items[2]["in"].InnerText });
+            Assert.Equal(new[] { "85", "100", "end-black" }, new[] { items[3]["start"].InnerText, items[3]["end"].InnerText, items[3]["alignment"].InnerText });
+
+            Assert.Equal(new[] { "1", "2" }, doc.SelectNodes("//sequence/media/audio/track/clipitem/sourcetrack/trackindex").Cast<XmlElement>().Select(e => e.InnerText));
+
+            XmlElement[] markers = doc.SelectNodes("//sequence/marker").Cast<XmlElement>().ToArray();
+            Assert.Equal(new[] { "M", "20", "-1" }, new[] { markers[0]["name"].InnerText, markers[0]["in"].InnerText, markers[0]["out"].InnerText });
+            Assert.Equal(new[] { "R", "30", "45" }, new[] { markers[1]["name"].InnerText, markers[1]["in"].InnerText, markers[1]["out"].InnerText });
+        }
+
+        /// <summary>Registers the plug-in's types and runs one as the archive command does.</summary>
+        internal static XmlDocument Archive(Vegas vegas, string type, string output, bool includeMedia = false)
+        {
+            ProjectInterchangeExporter module = new ProjectInterchangeExporter();
+            module.InitializeModule(vegas);
+            module.GetCustomCommands();
+            ArchiveLogger logger = new ArchiveLogger(new LogFile(vegas, output + ".log"));
+            ArchiveChoices choices = new ArchiveChoices { Project = vegas.Project, ProjectFile = output, IncludeMedia = includeMedia };
+            ArchiveTypeRegistry.Instance[type].Archive(choices, logger, null);
+            logger.LogFile.Close();
+            XmlDocument doc = new XmlDocument();
+            if (File.Exists(output)) doc.Load(output);
+            return doc;
         }
     }
 }
