@@ -148,7 +148,7 @@ namespace ScriptPortal.Vegas
         public MediaStreams Streams { get; } = new MediaStreams();
         public Timecode Length { get { return new Timecode(project, lengthNanos); } }
         public Timecode TimecodeIn { get { return new Timecode(project, timecodeInNanos); } }
-        public RulerFormat RulerFormat { get; private set; } = RulerFormat.TimecodeAndFrames;
+        public RulerFormat RulerFormat { get; private set; } = RulerFormat.SmpteNonDrop;
         public string Comment { get; set; } = "";
         public PlugInNode Generator { get; set; }
         public Effects Effects { get; } = new Effects();
@@ -272,7 +272,7 @@ namespace ScriptPortal.Vegas
                 long perSecond = (long)Math.Round(rate);
                 long frames = ((long.Parse(parts[0]) * 60 + long.Parse(parts[1])) * 60 + long.Parse(parts[2])) * perSecond + long.Parse(parts[3]);
                 timecodeInNanos = Timecode.FramesToNanos(frames, rate);
-                RulerFormat = timecode.Contains(";") ? RulerFormat.TimecodeWithFramesDF : RulerFormat.TimecodeAndFrames;
+                RulerFormat = timecode.Contains(";") ? RulerFormat.TimecodeWithFramesDF : RulerFormat.SmpteNonDrop;
             }
         }
 

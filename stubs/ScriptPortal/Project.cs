@@ -44,7 +44,7 @@ namespace ScriptPortal.Vegas
 
     public class Ruler
     {
-        public RulerFormat Format { get; set; }
+        public RulerFormat Format { get; set; } = RulerFormat.SmpteNonDrop;
         public Timecode StartTime { get; set; } = new Timecode();
     }
 
