@@ -88,8 +88,19 @@ namespace ProjectInterchange.Tests
             ArchiveChoices choices = new ArchiveChoices { Project = vegas.Project, ProjectFile = output, IncludeMedia = includeMedia };
             ArchiveTypeRegistry.Instance[type].Archive(choices, logger, null);
             logger.LogFile.Close();
+            return File.Exists(output) ? Load(output) : null;
+        }
+
+        /// <summary>Reads an XML file, gunzipping it first when it is compressed (.prproj).</summary>
+        internal static XmlDocument Load(string path)
+        {
             XmlDocument doc = new XmlDocument();
-            if (File.Exists(output)) doc.Load(output);
+            using (Stream file = File.OpenRead(path))
+            {
+                bool gzip = file.ReadByte() == 0x1f && file.ReadByte() == 0x8b;
+                file.Position = 0;
+                doc.Load(gzip ? new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionMode.Decompress) : file);
+            }
             return doc;
         }
     }
