@@ -402,7 +402,8 @@ namespace VegasScripts
             }
         }
 
-        private static void SetFrame(VideoEvent trackEvent, long when, float cx, float cy, float width, float height)
+        /// <summary>Frames the pan/crop keyframe at the event frame around a centre.</summary>
+        internal static void SetFrame(VideoEvent trackEvent, long when, float cx, float cy, float width, float height)
         {
             VideoMotionKeyframe keyframe = trackEvent.VideoMotion.Keyframes[VegasCommon.GetKeyframeIndex(trackEvent, when)];
             keyframe.Bounds = new VideoMotionBounds(cx - width / 2, cy - height / 2, cx + width / 2, cy - height / 2,
