@@ -6,29 +6,13 @@ namespace VegasScripts
 	public partial class Fcp7Exporter
 	{
 		/// <summary>
-		/// Star wipe becomes Star Iris: centre, border and an inward direction carried over like
-		/// the other iris wipes.
+		/// Star wipe becomes Star Iris, its parameters carried over as the other iris wipes'.
 		/// </summary>
 		private void ExportSonyStarWipeParam (OFXParameter effectParam, Hashtable param, Hashtable effect,
 			TrackEvent trackEvent)
 		{
 			effect["name"] = effect["id"] = "Star Iris";
-			switch (effectParam.Name) {
-			case "Center":
-				ExportCenterParam ((OFXDouble2DParameter)effectParam, param);
-				break;
-			case "BorderSize":
-				ExportBorderSizeParam ((OFXDoubleParameter)effectParam, param);
-				break;
-			case "BorderColor":
-				ExportBorderColorParam ((OFXRGBParameter)effectParam, param);
-				break;
-			case "Direction":
-				if (((OFXChoiceParameter)effectParam).Value.Name == "In") {
-					effect["reverse"] = "TRUE";
-				}
-				break;
-			}
+			ExportSonySplitParam (effectParam, param, effect, trackEvent);
 		}
 
 		/// <summary>

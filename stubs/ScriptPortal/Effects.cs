@@ -22,13 +22,11 @@ namespace ScriptPortal.Vegas
         public string Description { get; set; }
     }
 
-    public class Effects : IEnumerable<Effect>
+    /// <summary>The effects applied to a track, event, media or bus (none in this stand-in).</summary>
+    public class Effects
     {
         private readonly List<Effect> list = new List<Effect>();
         public int Count { get { return list.Count; } }
-        public void Add(Effect effect) { list.Add(effect); }
-        public IEnumerator<Effect> GetEnumerator() { return list.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return list.GetEnumerator(); }
     }
 
     public class OFXEffect

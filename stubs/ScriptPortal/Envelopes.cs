@@ -128,7 +128,6 @@ namespace ScriptPortal.Vegas
         public Region(Timecode position, Timecode length) : this(position, length, "") { }
         public Region(Timecode position, Timecode length, string label) : base(position, label) { Length = length; }
         public Timecode Length { get; set; }
-        public Timecode End { get { return Position + Length; } }
     }
 
     public class MediaMarker : Marker

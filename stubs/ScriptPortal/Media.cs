@@ -106,7 +106,6 @@ namespace ScriptPortal.Vegas
     {
         private readonly Dictionary<Guid, byte[]> data = new Dictionary<Guid, byte[]>();
         public byte[] GetBytes(Guid id) { byte[] bytes; return data.TryGetValue(id, out bytes) ? bytes : null; }
-        public void SetBytes(Guid id, byte[] bytes) { data[id] = bytes; }
     }
 
     public class MediaStreams : IEnumerable<MediaStream>

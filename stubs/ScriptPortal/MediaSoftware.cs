@@ -22,7 +22,6 @@ namespace ScriptPortal.MediaSoftware
         }
 
         public string FilePath { get; }
-        public IList<string> Entries { get { return entries; } }
 
         public void AddLogEntry(string entry)
         {

@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace ScriptPortal.Vegas
 {
-    public class Timecode : IComparable<Timecode>
+    public class Timecode
     {
         public const long NanosPerSecond = 10000000;
         internal readonly Project project;
@@ -59,11 +59,6 @@ namespace ScriptPortal.Vegas
             long seconds = frames / perSecond;
             return string.Format("{0}{1:00}:{2:00}:{3:00};{4:00}", frames < 0 ? "-" : "",
                 Math.Abs(seconds / 3600), Math.Abs(seconds / 60 % 60), Math.Abs(seconds % 60), Math.Abs(frames % perSecond));
-        }
-
-        public int CompareTo(Timecode other)
-        {
-            return Nanos.CompareTo(other.Nanos);
         }
 
         internal Project Project { get { return project; } }

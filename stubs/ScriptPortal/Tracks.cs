@@ -190,7 +190,6 @@ namespace ScriptPortal.Vegas
         }
 
         public double Gain { get; set; } = 1.0;
-        public CurveType Curve { get; set; } = CurveType.Linear;
         public Effect Transition { get; set; }
     }
 
@@ -336,8 +335,8 @@ namespace ScriptPortal.Vegas
                 newTake.Offset = take.Offset.Copy(project);
                 newTake.SetAudioChannels(take.FirstAudioChannelIndex, take.AudioChannelCount);
             }
-            copy.FadeIn.Length = FadeIn.Length.Copy(project); copy.FadeIn.Gain = FadeIn.Gain; copy.FadeIn.Curve = FadeIn.Curve; copy.FadeIn.Transition = FadeIn.Transition;
-            copy.FadeOut.Length = FadeOut.Length.Copy(project); copy.FadeOut.Gain = FadeOut.Gain; copy.FadeOut.Curve = FadeOut.Curve; copy.FadeOut.Transition = FadeOut.Transition;
+            copy.FadeIn.Length = FadeIn.Length.Copy(project); copy.FadeIn.Gain = FadeIn.Gain; copy.FadeIn.Transition = FadeIn.Transition;
+            copy.FadeOut.Length = FadeOut.Length.Copy(project); copy.FadeOut.Gain = FadeOut.Gain; copy.FadeOut.Transition = FadeOut.Transition;
             copy.Mute = Mute; copy.Locked = Locked; copy.Loop = Loop; copy.PlaybackRate = PlaybackRate;
             CopySettings(copy, project);
             return copy;
