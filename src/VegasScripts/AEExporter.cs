@@ -32,7 +32,7 @@ namespace VegasScripts
         private readonly Dictionary<int, XmlElement> transitionItemLists = new Dictionary<int, XmlElement>();
         private readonly XmlElement videoTracks;
         private readonly XmlElement audioTracks;
-        private readonly List<TrackItemInfo> trackItems = new List<TrackItemInfo>();
+        private readonly Dictionary<string, XmlElement> mediaSources = new Dictionary<string, XmlElement>();
         private readonly Dictionary<TrackEventGroup, GroupInfo> groups = new Dictionary<TrackEventGroup, GroupInfo>();
         private readonly XmlElement eltSequence;
         private readonly List<KeyValuePair<int, XmlElement>> trackOrder = new List<KeyValuePair<int, XmlElement>>();
@@ -210,6 +210,7 @@ namespace VegasScripts
         private XmlElement AddMediaSource(string name, XmlElement eltMedia, MediaStream stream)
         {
             XmlElement eltSource = AddObject(name);
+            mediaSources[eltSource.GetAttribute("ObjectID")] = eltSource;
             XmlElement eltMediaSource = XmlHelper.AddChild(eltSource, "MediaSource");
             AddRef(eltMediaSource, "Media", eltMedia);
             XmlHelper.ChildString(eltMediaSource, "OriginalDuration", Ticks(stream.Length).ToString());
@@ -287,7 +288,7 @@ namespace VegasScripts
 
             // The sub clip's clip plays the stream's media source from the take offset.
             int sourceIndex = trackEvent.IsVideo() || !media.HasVideo() ? 0 : 1;
-            XmlElement eltSource = (XmlElement)root.SelectSingleNode("*[@ObjectID='" + info.mediaSourceIDs[sourceIndex] + "']");
+            XmlElement eltSource = mediaSources[info.mediaSourceIDs[sourceIndex]];
             long inPoint = Ticks(trackEvent.ActiveTake.Offset);
             XmlElement eltClip = AddClip(trackEvent.IsVideo() ? "VideoClip" : "AudioClip", eltSource, inPoint,
                 inPoint + (long)Math.Round(Ticks(trackEvent.Length) * trackEvent.PlaybackRate));
@@ -324,7 +325,6 @@ namespace VegasScripts
                 XmlElement eltLink = AddRef(eltClipTrackItem, "Link", group.firstItem.eltTrackItem);
                 eltLink.SetAttribute("GroupID", group.groupID);
             }
-            trackItems.Add(itemInfo);
         }
 
         /// <summary>Opacity (video) or volume (audio): the static level and the envelope keyframes.</summary>

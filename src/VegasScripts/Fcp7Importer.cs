@@ -120,9 +120,11 @@ namespace VegasScripts
                 }
                 else if (child.Name == "clip")
                 {
+                    Media first = null;
                     foreach (XmlElement eltFile in child.SelectNodes(".//file[pathurl]"))
                     {
                         Media media = GetMedia(eltFile);
+                        first = first ?? media;
                         if (media != null && bin != myProject.MediaPool.RootMediaBin && !bin.Contains(media))
                         {
                             bin.Add(media);
@@ -130,8 +132,7 @@ namespace VegasScripts
                     }
                     foreach (XmlElement eltMarker in child.SelectNodes("marker"))
                     {
-                        Media media = child.SelectSingleNode(".//file[pathurl]") is XmlElement eltFile ? GetMedia(eltFile) : null;
-                        if (media != null) ImportMarker(eltMarker, media);
+                        if (first != null) ImportMarker(eltMarker, first);
                     }
                 }
             }

@@ -82,7 +82,12 @@ namespace VegasScripts
         /// <summary>A time attribute in project frames (0 when absent).</summary>
         private long Frames(XmlElement element, string attribute)
         {
-            string time = element.GetAttribute(attribute);
+            return Frames(element.GetAttribute(attribute));
+        }
+
+        /// <summary>A rational time ("N/Ds") in project frames (0 when empty).</summary>
+        private long Frames(string time)
+        {
             if (time.Length == 0) return 0;
             long num, den;
             ParseRational(time, out num, out den);
@@ -281,11 +286,10 @@ namespace VegasScripts
             return text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         }
 
+        /// <summary>A key time (source time) as a frame of the event.</summary>
         private long KeyFrame(XmlElement element, string time)
         {
-            XmlElement holder = element.OwnerDocument.CreateElement("t");
-            holder.SetAttribute("t", time);
-            return Frames(holder, "t") - Frames(element, "start");
+            return Frames(time) - Frames(element, "start");
         }
 
         /// <summary>
