@@ -280,20 +280,10 @@ namespace VegasScripts
             {
                 level = scale;
             }
-            double gain = level / scale;
-            trackEvent.FadeIn.Gain = gain;
-            List<Keyframe> keyframes = new List<Keyframe>();
-            foreach (string pair in (param["Keyframes"]?.InnerText ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string[] parts = pair.Split(',');
-                long clipFrame = (long)Math.Round(double.Parse(parts[0], CultureInfo.InvariantCulture) / frameTicks);
-                double value = double.Parse(parts[1], CultureInfo.InvariantCulture) / scale / (gain > 0 ? gain : 1);
-                keyframes.Add(new Keyframe(trackEvent.Start.FrameCount + clipFrame - trackEvent.ActiveTake.Offset.FrameCount, value));
-            }
-            if (keyframes.Count > 0)
-            {
-                EnvelopeImporter.ClipToTrackBasedImport(opacity ? EnvelopeType.Fade : EnvelopeType.Volume, trackEvent, keyframes);
-            }
+            Fcp7Importer.ApplyLevels(trackEvent, opacity ? EnvelopeType.Fade : EnvelopeType.Volume, level / scale,
+                (param["Keyframes"]?.InnerText ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(pair => pair.Split(','))
+                .Select(parts => new KeyValuePair<long, double>((long)Math.Round(double.Parse(parts[0], CultureInfo.InvariantCulture) / frameTicks),
+                    double.Parse(parts[1], CultureInfo.InvariantCulture) / scale)));
         }
 
         /// <summary>A transition at an item's start is its fade-in; at its end, its fade-out.</summary>

@@ -334,18 +334,21 @@ namespace VegasScripts
             return trackEvent.Start.FrameCount + clipFrame - trackEvent.ActiveTake.Offset.FrameCount;
         }
 
-        /// <summary>
-        /// The static level becomes the event's gain; keyframes, divided by it, become the track
-        /// envelope (the inverse of level = gain x envelope).
-        /// </summary>
         private void ImportLevels(XmlElement eltParam, TrackEvent trackEvent, EnvelopeType type, double scale)
         {
             if (eltParam == null) return;
-            double gain = Number(eltParam["value"], scale) / scale;
+            ApplyLevels(trackEvent, type, Number(eltParam["value"], scale) / scale, eltParam.SelectNodes("keyframe").Cast<XmlElement>()
+                .Select(kf => new KeyValuePair<long, double>((long)Number(kf["when"], 0), Number(kf["value"], scale) / scale)));
+        }
+
+        /// <summary>
+        /// The static level becomes the event's gain; keyframes (clip frame, level), divided by it,
+        /// become the track envelope (the inverse of level = gain x envelope).
+        /// </summary>
+        internal static void ApplyLevels(TrackEvent trackEvent, EnvelopeType type, double gain, IEnumerable<KeyValuePair<long, double>> levels)
+        {
             trackEvent.FadeIn.Gain = gain;
-            List<Keyframe> keyframes = eltParam.SelectNodes("keyframe").Cast<XmlElement>()
-                .Select(kf => new Keyframe(ProjectFrame(trackEvent, (long)Number(kf["when"], 0)), Number(kf["value"], scale) / scale / (gain > 0 ? gain : 1)))
-                .ToList();
+            List<Keyframe> keyframes = levels.Select(l => new Keyframe(ProjectFrame(trackEvent, l.Key), l.Value / (gain > 0 ? gain : 1))).ToList();
             if (keyframes.Count > 0)
             {
                 EnvelopeImporter.ClipToTrackBasedImport(type, trackEvent, keyframes);

@@ -147,7 +147,7 @@ namespace VegasScripts
                     case "ref-clip":
                         if (duration == 0) break;
                         XmlElement source = element.Name == "clip" ? (XmlElement)element.SelectSingleNode("video | audio") : element;
-                        if (element.Name == "ref-clip" || source == null || !assets.ContainsKey(source.GetAttribute("ref")) && GetAsset(source.GetAttribute("ref")) == null)
+                        if (element.Name == "ref-clip" || source == null || GetAsset(source.GetAttribute("ref")) == null)
                         {
                             log(string.Format(FcpXImportRes.IgnoreLogElement, element.Name, Time(position)));
                             break;
