@@ -150,12 +150,12 @@ namespace AafWriterWrapper
             this.sampleRate = project.Audio.SampleRate;
             this.frameRate = project.Video.FrameRate;
 
-            // The drop-frame flag is true whenever the ruler shows timecode, and an empty title is
-            // written as "Untitled".
+            // The drop-frame flag is true when the ruler shows drop-frame timecode, and an empty
+            // title is written as "Untitled".
             Int32 retVal = (Int32)ExporterExternals.InitComposition(TCnum,
                                                                     TCdenum,
                                                                     project.Length.FrameCount,
-                                                                    project.Ruler.Format == RulerFormat.Timecode, //dropFrame, 
+                                                                    project.Ruler.Format == RulerFormat.SmpteDrop, //dropFrame, 
                                                                     project.Ruler.StartTime.FrameCount,
                                                                     (project.Summary.Title != String.Empty)? project.Summary.Title : "Untitled",
                                                                     context);

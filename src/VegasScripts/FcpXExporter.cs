@@ -362,11 +362,11 @@ namespace VegasScripts
                 eltAsset.SetAttribute("hasAudio", "1");
         }
 
-        private void ExportSequence(XmlElement eltSequence, FcpXSequence sequence)
+        private void ExportSequence(XmlElement eltSequence, FcpXSequence sequence, Project project)
         {
-            for (int iTrack = 0; iTrack < myProject.Tracks.Count; iTrack++)
+            for (int iTrack = 0; iTrack < project.Tracks.Count; iTrack++)
             {
-                Track track = myProject.Tracks[iTrack];
+                Track track = project.Tracks[iTrack];
                 for (int iEvent = 0; iEvent < track.Events.Count; iEvent++)
                 {
                     // Events without an active take, or with generated media, have no file to
@@ -406,13 +406,13 @@ namespace VegasScripts
                 eltMedia.SetAttribute("name", Path.GetFileNameWithoutExtension(nestedProjectPath));
                 eltMedia.SetAttribute("projectRef", projectRefId);
 
-                // The spine is created empty here. ExportSequence then fills it from the project's
-                // tracks.
+                // The spine is created empty here. ExportSequence then fills it from the nested
+                // project's tracks.
                 XmlElement eltSequence = XmlHelper.AddChild(eltMedia, "sequence");
                 sequence.ExportFormat(eltSequence, nestedProject);
                 XmlHelper.AddChild(eltSequence, "spine");
 
-                ExportSequence(eltSequence, sequence);
+                ExportSequence(eltSequence, sequence, nestedProject);
             }
         }
 

@@ -3,6 +3,7 @@ using ProjectInterchange.Resources.FcpXExport;
 using ScriptPortal.Vegas;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -79,7 +80,7 @@ namespace VegasScripts
                 throw new Exception(string.Format(FcpXExportRes.ErrorInvalidAudioRate, project.Audio.SampleRate));
             }
             string audioRate =
-                (((float)project.Audio.SampleRate) / 1000).ToString() + "k";
+                (((float)project.Audio.SampleRate) / 1000).ToString(CultureInfo.InvariantCulture) + "k";
             eltSequence.SetAttribute("audioRate", audioRate);
         }
         public void ExportMainSequenceFormat()
@@ -91,7 +92,7 @@ namespace VegasScripts
             ExportFormatDuration(eltSequence, project);
             eltSequence.SetAttribute("format", "r1");
             eltSequence.SetAttribute("tcFormat",
-                project.Ruler.Format == RulerFormat.TimecodeAndFrames ? "DF" : "NDF");
+                project.Ruler.Format == RulerFormat.SmpteDrop ? "DF" : "NDF");
             ExportFormatAudioLayout(eltSequence, project);
             ExportFormatAudioRate(eltSequence, project);
         }
@@ -800,11 +801,11 @@ namespace VegasScripts
                     myProject.Video.Height / myProject.Video.Height * 100;
                 string time = GetDuration(offset + keyframe.Position.FrameCount, GetProjectFrameDuration());
                 AddParamKeyframe(eltPositionParam,
-                    string.Format("{0} {1}", positionX, positionY), time);
+                    string.Format(CultureInfo.InvariantCulture, "{0} {1}", positionX, positionY), time);
                 float scaleXFactor = mediaWidth / scaleX;
                 float scaleYFactor = mediaHeight / scaleY;
                 AddParamKeyframe(eltScaleParam,
-                    string.Format("{0} {1}", scaleXFactor, scaleYFactor), time);
+                    string.Format(CultureInfo.InvariantCulture, "{0} {1}", scaleXFactor, scaleYFactor), time);
             }
         }
         /// <summary>
@@ -872,10 +873,10 @@ namespace VegasScripts
                 cropBottom = cropBottom * myProject.Video.Height / myProject.Video.Height * 100;
 
                 string time = GetDuration(offset + keyframe.Position.FrameCount, GetProjectFrameDuration());
-                AddParamKeyframe(eltCropLeftParam, cropLeft.ToString(), time);
-                AddParamKeyframe(eltCropRightParam, cropRight.ToString(), time);
-                AddParamKeyframe(eltCropTopParam, cropTop.ToString(), time);
-                AddParamKeyframe(eltCropBottomParam, cropBottom.ToString(), time);
+                AddParamKeyframe(eltCropLeftParam, cropLeft.ToString(CultureInfo.InvariantCulture), time);
+                AddParamKeyframe(eltCropRightParam, cropRight.ToString(CultureInfo.InvariantCulture), time);
+                AddParamKeyframe(eltCropTopParam, cropTop.ToString(CultureInfo.InvariantCulture), time);
+                AddParamKeyframe(eltCropBottomParam, cropBottom.ToString(CultureInfo.InvariantCulture), time);
 
             }
         }
@@ -914,11 +915,11 @@ namespace VegasScripts
                     myProject.Video.Height / myProject.Video.Height * 100;
                 string time = GetDuration(offset + keyframe.Position.FrameCount, GetProjectFrameDuration());
                 AddParamKeyframe(eltAnchorParam,
-                    string.Format("{0} {1}", (-positionX).ToString("0.00"), (-positionY).ToString("0.00")), time);
+                    string.Format("{0} {1}", (-positionX).ToString("0.00", CultureInfo.InvariantCulture), (-positionY).ToString("0.00", CultureInfo.InvariantCulture)), time);
                 AddParamKeyframe(eltPositionParam,
                     string.Format("{0} {1}", 0, 0), time);
                 // Converts radians to degrees, since 57.2957795 is 180 / π.
-                AddParamKeyframe(eltRotateParam, (keyframe.Rotation * 57.2957795).ToString(),
+                AddParamKeyframe(eltRotateParam, (keyframe.Rotation * 57.2957795).ToString(CultureInfo.InvariantCulture),
                     GetDuration(offset + keyframe.Position.FrameCount, GetProjectFrameDuration()));
             }
         }

@@ -13,7 +13,7 @@ namespace ScriptPortal.Vegas
     public enum VideoDeinterlaceMethod { None, BlendFields, InterpolateFields }
     public enum Stereo3DOutputMode { Off, SideBySideHalf, TopBottomHalf }
     public enum AudioBusMode { Stereo, Surround }
-    public enum RulerFormat { TimecodeAndFrames, Timecode, Samples, TimecodeWithFramesDF, SmpteDrop, SmpteNonDrop }
+    public enum RulerFormat { Samples, TimecodeWithFramesDF, SmpteDrop, SmpteNonDrop }
     public enum MediaType { Unknown, Video, Audio }
 
     public class ProjectVideoProperties

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using ScriptPortal.Vegas;
 using Xunit;
@@ -41,6 +43,40 @@ namespace ProjectInterchange.Tests
 
             XmlElement audio = (XmlElement)doc.SelectSingleNode("//spine[@lane='-1']/audio");
             Assert.Equal(new[] { "1", "1, 2" }, new[] { audio.GetAttribute("srcID"), audio.GetAttribute("srcCh") });
+        }
+
+        /// <summary>
+        /// A drop-frame ruler, a 44.1 kHz project and a scaled pan/crop keyframe, exported where
+        /// the culture writes a decimal comma: the sequence is DF and every number keeps its point.
+        /// </summary>
+        [Fact]
+        public void WritesDropFrameAudioRateAndScaleWithAPointUnderACommaCulture()
+        {
+            Vegas vegas = new Vegas();
+            Project project = TestMedia.NewProject(vegas);
+            project.Ruler.Format = RulerFormat.SmpteDrop;
+            project.Audio.SampleRate = 44100;
+            Media video = project.MediaPool.AddMedia(TestMedia.Video());
+            VideoEvent ev = (VideoEvent)TestMedia.AddEvent(TestMedia.AddTrack(project, MediaType.Video), video.GetVideoStreamByIndex(0), 0, 50);
+            ev.VideoMotion.ScaleToFill = true;
+            ev.VideoMotion.Keyframes[0].Bounds = new VideoMotionBounds(10, 10, 310, 10, 310, 230, 10, 230);
+            string output = Path.Combine(TestMedia.NewFolder(), "comma.fcpxml");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            XmlDocument doc;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                doc = Fcp7ExportTests.Archive(vegas, "fcpx", output);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            XmlElement sequence = (XmlElement)doc.SelectSingleNode("//sequence");
+            Assert.Equal(new[] { "DF", "44.1k" }, new[] { sequence.GetAttribute("tcFormat"), sequence.GetAttribute("audioRate") });
+            XmlElement scale = (XmlElement)doc.SelectSingleNode("//spine/video/adjust-transform/param[@name='scale']");
+            Assert.Equal("1.066667 1.090909", scale.GetAttribute("keyValues"));
         }
 
         [Fact]
