@@ -117,29 +117,30 @@ namespace VegasScripts
             {
              
                 // The event pan value is negated, then the track pan is added, before conversion.
+                Keyframe combinedKeyframe = new Keyframe(keyframe.when, (float)(-keyframe.value) + ((AudioTrack)trackEvent.Track).PanX);
                 Keyframe remappedKeyframe = 
-                    AudioPanPointRemap(trackEvent, chanIdx, keyframe.when, (float)(-keyframe.value) + ((AudioTrack)trackEvent.Track).PanX);
+                    AudioPanPointRemap(trackEvent, chanIdx, keyframe.when, (float)combinedKeyframe.value);
 
-                // When the event pan crosses zero between two points, the piecewise channel
+                // When the combined pan crosses zero between two points, the piecewise channel
                 // mapping changes branch, so a point is inserted at the crossing to keep the curve
                 // shape.
-                if(previousPoint != null && (previousPoint.value < 0 && keyframe.value > 0 ||
-                     previousPoint.value > 0 && keyframe.value < 0))
+                if(previousPoint != null && (previousPoint.value < 0 && combinedKeyframe.value > 0 ||
+                     previousPoint.value > 0 && combinedKeyframe.value < 0))
                  {
                      // create extra point to represent change in L/R issue between points.
-                    double slope = (keyframe.value - previousPoint.value) / (keyframe.when - previousPoint.when);
+                    double slope = (combinedKeyframe.value - previousPoint.value) / (keyframe.when - previousPoint.when);
                     // Zero crossing of the straight line between points, e.g. -0.2 at 0 and 0.2 at
                     // 10 gives frame 5, truncated to a whole frame.
                     long extraKeyframeWhen = (long)(previousPoint.when + (-previousPoint.value / slope));
-                    // At the crossing the event pan is zero, so only the track pan remains.
-                    double extraKeyframeValue = VegasToFCPAudioPan((AudioEvent)trackEvent, chanIdx, ((AudioTrack)trackEvent.Track).PanX);
+                    // At the crossing the combined pan is zero.
+                    double extraKeyframeValue = VegasToFCPAudioPan((AudioEvent)trackEvent, chanIdx, 0);
                     remappedKeyframes.Add(new Keyframe(extraKeyframeWhen, extraKeyframeValue));
                 }
                 
                 remappedKeyframes.Add(remappedKeyframe);
 
-                // Crossing detection uses the raw input values, not the remapped ones.
-                previousPoint = keyframe;
+                // Crossing detection uses the combined values, not the remapped ones.
+                previousPoint = combinedKeyframe;
             }
             return remappedKeyframes;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using System.Text;
@@ -748,7 +749,7 @@ namespace VegasScripts
 			XmlElement eltFilter = AddChildBefore (eltClipItem, "filter", "sourcetrack");
 			XmlElement eltGainEffect = ExportEffect (eltFilter, "Gain", "{61756678, 4761696e, 4b657947}", null, "filter", "audio");
 			ExportEffectParam (eltGainEffect, "Gain(dB)", "Gain(dB)", "-96", "96", null,
-					(20.0f * Math.Log10 (trackEvent.NormalizeGain)).ToString ());
+					(20.0f * Math.Log10 (trackEvent.NormalizeGain)).ToString (CultureInfo.InvariantCulture));
 		}
 		
 		/// <summary>
@@ -766,7 +767,7 @@ namespace VegasScripts
 					"motion", "motion",
 					trackEvent.IsAudio () ? "audio" : "video");
 			ExportEffectParam (eltTimeRemapEffect, "speed", "speed", "-10000", "10000", null,
-				(trackEvent.PlaybackRate * 100.0).ToString ());
+				(trackEvent.PlaybackRate * 100.0).ToString (CultureInfo.InvariantCulture));
 			ExportEffectParam (eltTimeRemapEffect, "reverse", "reverse", null, null, null,
 				reversedPlayback ? "TRUE" : "FALSE");
 				
@@ -822,7 +823,7 @@ namespace VegasScripts
 			List<XmlElement> result = new List<XmlElement>();
 			foreach (Keyframe kf in keyframes)
 			{
-				result.Add(ExportKeyFrame(kf.when.ToString(), kf.value.ToString()));
+				result.Add(ExportKeyFrame(kf.when.ToString(), kf.value.ToString(CultureInfo.InvariantCulture)));
 			}
 			return result;
 		}
@@ -843,8 +844,8 @@ namespace VegasScripts
 			List<XmlElement> keyFrames = keyframesToXML(keyframes);
 
 			// 3.98109 is the level maximum, written through double.ToString.
-			ExportEffectParam (eltAudioLevelsEffect, "Level", "level", "0", 3.98109.ToString(), keyFrames,
-				trackVolume.ToString ());
+			ExportEffectParam (eltAudioLevelsEffect, "Level", "level", "0", 3.98109.ToString(CultureInfo.InvariantCulture), keyFrames,
+				trackVolume.ToString (CultureInfo.InvariantCulture));
 		}
 
 		private XmlElement ExportKeyFrame(string when, string value)
@@ -870,7 +871,7 @@ namespace VegasScripts
 			List<XmlElement> keyFrames = keyframesToXML(keyframes);
 			
 			ExportEffectParam (eltAudioPanEffect, "Pan", "pan", "-1", "1", keyFrames,
-				correctedTrackPan.ToString ());
+				correctedTrackPan.ToString (CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>
@@ -906,7 +907,7 @@ namespace VegasScripts
 			List<XmlElement> keyFrames = keyframesToXML(keyframes);
 
 			ExportEffectParam (eltOpacityEffect, "opacity", "opacity", "0", "100", keyFrames,
-				trackOpacity.ToString ());
+				trackOpacity.ToString (CultureInfo.InvariantCulture));
 		}
 		
 		private XmlElement ExportPanCropCoordinateParam (XmlElement eltEffect, string coordinateName, 
@@ -969,14 +970,14 @@ namespace VegasScripts
 				// The parameter is created on the first keyframe with that keyframe's value, and
 				// then every keyframe, including the first, is added to it.
 				if (eltCenter == null) {
-					eltCenter = ExportPanCropCoordinateParam (eltBasicMotionEffect, "Center", "center", cX.ToString (), cY.ToString ());
+					eltCenter = ExportPanCropCoordinateParam (eltBasicMotionEffect, "Center", "center", cX.ToString (CultureInfo.InvariantCulture), cY.ToString (CultureInfo.InvariantCulture));
 				}
 
 				XmlElement eltCenterKf = AddChildBefore (eltCenter, "keyframe", "value");
 				XmlHelper.ChildString(eltCenterKf, "when", vidKf.Position.FrameCount.ToString());
 				XmlElement centerValue = XmlHelper.AddChild(eltCenterKf, "value");
-				XmlHelper.ChildString(centerValue, "horiz", cX.ToString());
-				XmlHelper.ChildString(centerValue, "vert", cY.ToString());
+				XmlHelper.ChildString(centerValue, "horiz", cX.ToString(CultureInfo.InvariantCulture));
+				XmlHelper.ChildString(centerValue, "vert", cY.ToString(CultureInfo.InvariantCulture));
 
 				float srcAspectRatio = origMedWidth / origMedHeight;
 				float maxAspectRatio = width / height;
@@ -1005,12 +1006,12 @@ namespace VegasScripts
 					XmlElement eltDeformationEffect = ExportEffect (eltPanCropComplement, "Distort", "deformation", 
 						"motion", "motion", "video");
 					eltDistort = ExportEffectParam (eltDeformationEffect, "Aspect", "aspect", "-10000", "10000", null,
-						scaleValue.ToString ());
+						scaleValue.ToString (CultureInfo.InvariantCulture));
 				}
 
 				XmlElement eltDistortKf = AddChildBefore (eltDistort, "keyframe", "value");
 				XmlHelper.ChildString(eltDistortKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltDistortKf, "value", scaleValue.ToString());
+				XmlHelper.ChildString(eltDistortKf, "value", scaleValue.ToString(CultureInfo.InvariantCulture));
 
 				// A negative size stops the whole export of this effect at this keyframe. The
 				// centre and aspect keyframes already written for it are kept, but no scale
@@ -1027,11 +1028,11 @@ namespace VegasScripts
 				float vidScale = ((float)hFlipPixels / (float)hFlipMaxPixels) * 100f;
 				if (eltScale == null) {
 					eltScale = ExportEffectParam (eltBasicMotionEffect, "Scale", "scale",
-							"0", "1000", null, vidScale.ToString ());
+							"0", "1000", null, vidScale.ToString (CultureInfo.InvariantCulture));
 				}
 				XmlElement eltScaleKf = AddChildBefore (eltScale, "keyframe", "value");
 				XmlHelper.ChildString(eltScaleKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltScaleKf, "value", vidScale.ToString());
+				XmlHelper.ChildString(eltScaleKf, "value", vidScale.ToString(CultureInfo.InvariantCulture));
 			}
 		}
 		
@@ -1106,37 +1107,37 @@ namespace VegasScripts
 				
 				if (eltLeft == null) {
 					eltLeft = ExportEffectParam (eltCropEffect, "left", "left", "0", "100", null,
-									cropLeft.ToString());
+									cropLeft.ToString(CultureInfo.InvariantCulture));
 				}
 
 				
 				XmlElement eltLeftKf = AddChildBefore(eltLeft, "keyframe", "value");
 				XmlHelper.ChildString(eltLeftKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltLeftKf, "value", cropLeft.ToString());
+				XmlHelper.ChildString(eltLeftKf, "value", cropLeft.ToString(CultureInfo.InvariantCulture));
 				
 				if (eltRight == null) {
 					eltRight = ExportEffectParam (eltCropEffect, "right", "right", "0", "100", null,
-							cropRight.ToString());
+							cropRight.ToString(CultureInfo.InvariantCulture));
 				}
 				XmlElement eltRightKf = AddChildBefore(eltRight, "keyframe", "value");
 				XmlHelper.ChildString(eltRightKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltRightKf, "value", cropRight.ToString());
+				XmlHelper.ChildString(eltRightKf, "value", cropRight.ToString(CultureInfo.InvariantCulture));
 				
 				if (eltTop == null) {
 					eltTop = ExportEffectParam (eltCropEffect, "top", "top", "0", "100", null,
-							cropTop.ToString());
+							cropTop.ToString(CultureInfo.InvariantCulture));
 				}
 				XmlElement eltTopKf = AddChildBefore(eltTop, "keyframe", "value");
 				XmlHelper.ChildString(eltTopKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltTopKf, "value", cropTop.ToString());
+				XmlHelper.ChildString(eltTopKf, "value", cropTop.ToString(CultureInfo.InvariantCulture));
 				
 				if (eltBottom == null) {
 					eltBottom = ExportEffectParam (eltCropEffect, "bottom", "bottom", "0", "100", null,
-							cropBottom.ToString());
+							cropBottom.ToString(CultureInfo.InvariantCulture));
 				}
 				XmlElement eltBottomKf = AddChildBefore(eltBottom, "keyframe", "value");
 				XmlHelper.ChildString(eltBottomKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltBottomKf, "value", cropBottom.ToString());
+				XmlHelper.ChildString(eltBottomKf, "value", cropBottom.ToString(CultureInfo.InvariantCulture));
 			}
 		}
 		
@@ -1172,8 +1173,8 @@ namespace VegasScripts
 				float cX = (vidKf.Center.X - centerX) / width;
 				float cY = (vidKf.Center.Y - centerY) / height;
 				
-				string cXStr = cX.ToString ();
-				string cYStr = cY.ToString ();
+				string cXStr = cX.ToString (CultureInfo.InvariantCulture);
+				string cYStr = cY.ToString (CultureInfo.InvariantCulture);
 				
 				if (eltAnchorPoint == null) {
 					eltAnchorPoint = ExportPanCropCoordinateParam (eltBasicMotionEffect, "Anchor Point", 
@@ -1191,12 +1192,12 @@ namespace VegasScripts
 				double vidAngle = - vidKf.Rotation / (2 * Math.PI * 100) * (360 * 100);
 				if (eltRotation == null) {
 					eltRotation = ExportEffectParam (eltBasicMotionEffect, "Rotation", "rotation", 
-						"-8640", "8640", null, vidAngle.ToString ());
+						"-8640", "8640", null, vidAngle.ToString (CultureInfo.InvariantCulture));
 				}
 				
 				XmlElement eltRotationKf = AddChildBefore(eltRotation, "keyframe", "value");
 				XmlHelper.ChildString(eltRotationKf, "when", vidKf.Position.FrameCount.ToString());
-				XmlHelper.ChildString(eltRotationKf, "value", vidAngle.ToString());
+				XmlHelper.ChildString(eltRotationKf, "value", vidAngle.ToString(CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -1511,8 +1512,8 @@ namespace VegasScripts
 			double horiz = effectParam.Value.X - 0.5;
 			double vert = -(effectParam.Value.Y - 0.5);
 			
-			XmlHelper.ChildString ((XmlElement)param["value"], "horiz", horiz.ToString ());
-			XmlHelper.ChildString ((XmlElement)param["value"], "vert", vert.ToString ());
+			XmlHelper.ChildString ((XmlElement)param["value"], "horiz", horiz.ToString (CultureInfo.InvariantCulture));
+			XmlHelper.ChildString ((XmlElement)param["value"], "vert", vert.ToString (CultureInfo.InvariantCulture));
 		}
 		
 		private void ExportBorderSizeParam (OFXDoubleParameter effectParam, Hashtable param)
@@ -1521,7 +1522,7 @@ namespace VegasScripts
 			param["id"] = "borderwidth";
 			param["valueMin"] = "0";
 			param["valueMax"] = "100";
-			((XmlElement)param["value"]).InnerText = (effectParam.Value * 100).ToString ();
+			((XmlElement)param["value"]).InnerText = (effectParam.Value * 100).ToString (CultureInfo.InvariantCulture);
 		}
 		
 		private void ExportBorderColorParam (OFXRGBParameter effectParam, Hashtable param)
@@ -1530,10 +1531,10 @@ namespace VegasScripts
 			param["id"] = "bordercolor";	
 			// Colour channels run 0..1 and are written on a 0..255 scale. For example, 0.5 gives
 			// 127.5.
-			XmlHelper.ChildString ((XmlElement)param["value"], "alpha", (effectParam.Value.A * 255).ToString ());
-			XmlHelper.ChildString ((XmlElement)param["value"], "red", (effectParam.Value.R * 255).ToString ());
-			XmlHelper.ChildString ((XmlElement)param["value"], "green", (effectParam.Value.G * 255).ToString ());
-			XmlHelper.ChildString ((XmlElement)param["value"], "blue", (effectParam.Value.B * 255).ToString ());
+			XmlHelper.ChildString ((XmlElement)param["value"], "alpha", (effectParam.Value.A * 255).ToString (CultureInfo.InvariantCulture));
+			XmlHelper.ChildString ((XmlElement)param["value"], "red", (effectParam.Value.R * 255).ToString (CultureInfo.InvariantCulture));
+			XmlHelper.ChildString ((XmlElement)param["value"], "green", (effectParam.Value.G * 255).ToString (CultureInfo.InvariantCulture));
+			XmlHelper.ChildString ((XmlElement)param["value"], "blue", (effectParam.Value.B * 255).ToString (CultureInfo.InvariantCulture));
 		}
 		
 		private void ExportSonyZoom (Hashtable effect)
@@ -1612,7 +1613,7 @@ namespace VegasScripts
 				param["valueMin"] = "-720";
 				param["valueMax"] = "720";
 
-				((XmlElement)param["value"]).InnerText = (((OFXDoubleParameter)effectParam).Value - 90).ToString ();
+				((XmlElement)param["value"]).InnerText = (((OFXDoubleParameter)effectParam).Value - 90).ToString (CultureInfo.InvariantCulture);
 				break;
 			case "FoldRadius":
 				param["name"] = "Radius";
@@ -1627,7 +1628,7 @@ namespace VegasScripts
 				} else {
 					val = val * 160;
 				}
-				((XmlElement)param["value"]).InnerText = val.ToString ();
+				((XmlElement)param["value"]).InnerText = val.ToString (CultureInfo.InvariantCulture);
 				break;
 			}
 		}
@@ -1677,7 +1678,7 @@ namespace VegasScripts
 				if (val < 0) {
 					val += 360;
 				}
-				((XmlElement)param["value"]).InnerText = val.ToString ();
+				((XmlElement)param["value"]).InnerText = val.ToString (CultureInfo.InvariantCulture);
 				break;
 			}
 		}
@@ -1766,7 +1767,7 @@ namespace VegasScripts
 				param["id"] = "borderwidth";
 				param["valueMin"] = "0";
 				param["valueMax"] = "10";
-				((XmlElement)param["value"]).InnerText = (((OFXDoubleParameter)effectParam).Value * 10).ToString ();
+				((XmlElement)param["value"]).InnerText = (((OFXDoubleParameter)effectParam).Value * 10).ToString (CultureInfo.InvariantCulture);
 				break;
 			case "BorderColor":
 				ExportBorderColorParam ((OFXRGBParameter)effectParam, param);
@@ -1805,7 +1806,7 @@ namespace VegasScripts
 				param["id"] = "borderwidth";
 				param["valueMin"] = "0";
 				param["valueMax"] = "10";
-				((XmlElement)param["value"]).InnerText = size.ToString ();
+				((XmlElement)param["value"]).InnerText = size.ToString (CultureInfo.InvariantCulture);
 				break;
 			case "BorderColor":
 				ExportBorderColorParam ((OFXRGBParameter)effectParam, param);
@@ -1878,7 +1879,7 @@ namespace VegasScripts
 				param["id"] = "borderwidth";
 				param["valueMin"] = "0";
 				param["valueMax"] = "10";
-				((XmlElement)param["value"]).InnerText = size.ToString ();
+				((XmlElement)param["value"]).InnerText = size.ToString (CultureInfo.InvariantCulture);
 				break;
 			case "BorderColor":
 				ExportBorderColorParam ((OFXRGBParameter)effectParam, param);
@@ -1908,7 +1909,7 @@ namespace VegasScripts
 				if (val > 360) {
 					val -= 360;
 				}
-				((XmlElement)param["value"]).InnerText = val.ToString ();
+				((XmlElement)param["value"]).InnerText = val.ToString (CultureInfo.InvariantCulture);
 				break;
 			case "Feather":
 				if (((OFXDoubleParameter)effectParam).Value == 0) {
@@ -1967,7 +1968,7 @@ namespace VegasScripts
 				
 				double temp = ((OFXDoubleParameter)effectParam).Value
 					/ ((OFXDoubleParameter)effectParam).Max * 100;
-				((XmlElement)param["value"]).InnerText = temp.ToString ();
+				((XmlElement)param["value"]).InnerText = temp.ToString (CultureInfo.InvariantCulture);
 				break;
 			case "EffectSettingsSource":
 				ExportCenterParam ((OFXDouble2DParameter)effectParam, param);
@@ -2007,7 +2008,7 @@ namespace VegasScripts
 				param["valueMin"] = "0";
 				param["valueMax"] = "20";
 				double max = ((OFXDoubleParameter)effectParam).Value * 20;
-				((XmlElement)param["value"]).InnerText = max.ToString ();
+				((XmlElement)param["value"]).InnerText = max.ToString (CultureInfo.InvariantCulture);
 				
 				XmlElement eltValue = doc.CreateElement ("value");
 				eltValue.InnerText = 0.ToString ();
@@ -2097,7 +2098,7 @@ namespace VegasScripts
 			case VideoAlphaType.Straight:
 				return "straight";
 			case VideoAlphaType.Premultiplied:
-				return "straight";
+				return "black";
 			default:
 				return "straight";
 			}

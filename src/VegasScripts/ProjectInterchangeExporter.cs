@@ -508,6 +508,12 @@ namespace VegasScripts
                 return;
             }
 
+            // Generated media is skipped here too; the flat pool pass logs it.
+            if (VegasCommon.IsMediaGenerated((Media)item))
+            {
+                return;
+            }
+
             MediaLogIgnored((Media)item);
             ExportMediaItem(binPath, (Media)item);
         }

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using ScriptPortal.MediaSoftware;
 using ScriptPortal.MediaSoftware.Archive;
@@ -76,6 +78,48 @@ namespace ProjectInterchange.Tests
             XmlElement[] markers = doc.SelectNodes("//sequence/marker").Cast<XmlElement>().ToArray();
             Assert.Equal(new[] { "M", "20", "-1" }, new[] { markers[0]["name"].InnerText, markers[0]["in"].InnerText, markers[0]["out"].InnerText });
             Assert.Equal(new[] { "R", "30", "45" }, new[] { markers[1]["name"].InnerText, markers[1]["in"].InnerText, markers[1]["out"].InnerText });
+        }
+
+        /// <summary>
+        /// A generated media in a bin is left out of the bin as it is of the pool; a stereo event on
+        /// an off-centre track (pan 0.2) under a pan envelope from 0 to 0.4 gets a pan point where
+        /// the combined pan crosses the centre, and keeps its decimal points in a comma culture.
+        /// </summary>
+        [Fact]
+        public void SkipsGeneratedBinMediaAndBreaksPanAtTheCombinedCentre()
+        {
+            Vegas vegas = new Vegas();
+            Project project = TestMedia.NewProject(vegas);
+            Media solid = project.MediaPool.AddMedia(Path.Combine(TestMedia.Folder, "Solid Color"));
+            solid.Generator = new PlugInNode("Solid Color");
+            MediaBin bin = new MediaBin(project, "Generated");
+            bin.Add(solid);
+            project.MediaPool.RootMediaBin.Add(bin);
+            Media media = project.MediaPool.AddMedia(TestMedia.Video());
+            AudioTrack track = (AudioTrack)TestMedia.AddTrack(project, MediaType.Audio);
+            track.PanX = 0.2f;
+            Envelope pan = new Envelope(EnvelopeType.Pan);
+            track.Envelopes.Add(pan);
+            pan.Points.Add(new EnvelopePoint(ProjectTimecode.FromFrames(project, 10), 0.4));
+            TestMedia.AddEvent(track, media.GetAudioStreamByIndex(0), 0, 20);
+            string output = Path.Combine(TestMedia.NewFolder(), "pan.xml");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            XmlDocument doc;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                doc = Archive(vegas, "fcp7", output);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Empty(doc.SelectNodes("//bin[name='Generated']/children/*"));
+            XmlElement[] keyframes = doc.SelectNodes("//clipitem[sourcetrack/trackindex='1']//effect[effectid='audiopan']//keyframe").Cast<XmlElement>().ToArray();
+            Assert.Equal(new[] { "0", "5", "10" }, keyframes.Select(k => k["when"].InnerText));
+            Assert.Equal(-0.6, double.Parse(keyframes[0]["value"].InnerText, CultureInfo.InvariantCulture), 5);
+            Assert.Equal(new[] { "-1", "-1" }, keyframes.Skip(1).Select(k => k["value"].InnerText));
         }
 
         /// <summary>Registers the plug-in's types and runs one as the archive command does.</summary>
