@@ -107,7 +107,7 @@ namespace VegasScripts
             };
 
             // A MOV file that reports no start timecode (-1) is forced to non-drop-frame.
-            if (VegasCommon.IsMovFile(media.FilePath) && VegasCommon.GetStartTimeCode(media.FilePath.ToCharArray()) == -1)
+            if (VegasCommon.IsMovFile(media.FilePath) && VegasCommon.GetStartTimeCode((media.FilePath + "\0").ToCharArray()) == -1)
             {
                 // MC doesn't support drop-frame for timecode-less media
                 clip.IsDropFrame = false;
@@ -263,10 +263,15 @@ namespace VegasScripts
                 // its place.
                 File.Delete(this.outputFile);
             }
-            this.aafExporter.WriteFile(outputFile);
-            // The context is only freed when WriteFile succeeds; if it throws, this line is
-            // skipped.
-            aafExporter.FreeAafWriterContext();
+            try
+            {
+                this.aafExporter.WriteFile(outputFile);
+            }
+            finally
+            {
+                // The context is freed whether or not WriteFile succeeds.
+                aafExporter.FreeAafWriterContext();
+            }
         }
 
         #endregion

@@ -133,7 +133,7 @@ namespace VegasScripts
         /// <returns>true if it is a quicktime, false otherwise</returns>
         public static bool IsMovFile(string filePath)
         {
-            return IsMovFile(filePath.ToCharArray()) == 1;
+            return IsMovFile((filePath + "\0").ToCharArray()) == 1;
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace VegasScripts
         /// <returns>Amount of sub tracks</returns>
         public static int GetTrackChannels(AudioStream audioStream, int[] channels)
         {
-            int subTrackCount = GetTrackChannels(audioStream.Parent.FilePath.ToCharArray(), channels);
+            int subTrackCount = GetTrackChannels((audioStream.Parent.FilePath + "\0").ToCharArray(), channels);
 
             // The native helper returns -1 when it cannot read the layout; MXF files then get a
             // guessed layout.
@@ -197,12 +197,12 @@ namespace VegasScripts
         {
             int subTrackIdx = -1;
 
-            char[] path = trackEvent.ActiveTake.MediaPath.ToCharArray();
+            char[] path = (trackEvent.ActiveTake.MediaPath + "\0").ToCharArray();
             // Subclips are looked up through their parent file, since the channel layout belongs
             // to that file.
             if (trackEvent.ActiveTake.Media.IsSubclip())
             {
-                path = ((Subclip)trackEvent.ActiveTake.Media).ParentMedia.FilePath.ToCharArray();
+                path = (((Subclip)trackEvent.ActiveTake.Media).ParentMedia.FilePath + "\0").ToCharArray();
 
             }
             // Fixed to match the native interface's maximum channel count.
@@ -401,8 +401,8 @@ namespace VegasScripts
             }
 
             OpenFileDialog dialog = new OpenFileDialog();
-            // A name without an extension makes Substring throw.
-            string extension = Path.GetExtension(pathInImportedFile).Substring(1);
+            // A name without an extension gives an empty extension.
+            string extension = Path.GetExtension(pathInImportedFile).TrimStart('.');
             dialog.Filter = extension + " files|*." + extension + "| All files|*.*";
             dialog.CheckFileExists = true;
             dialog.AddExtension = true;

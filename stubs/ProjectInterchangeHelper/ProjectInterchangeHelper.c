@@ -6,16 +6,14 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
-#include <sys/stat.h>
 
 #define MAX_PATH_CHARS 4096
 
-/* The path arrives as UTF-16 code units from a char array that carries no terminator: read up
- * to the first control character, then keep the longest prefix that names an existing file. */
+/* The path arrives as null-terminated UTF-16 code units; it is converted to UTF-8. */
 static int path_from_utf16(const uint16_t *in, char *out, size_t size)
 {
-    size_t len = 0, best = 0;
-    for (int i = 0; i < MAX_PATH_CHARS && in[i] >= 0x20; i++) {
+    size_t len = 0;
+    for (int i = 0; i < MAX_PATH_CHARS && in[i] != 0; i++) {
         uint32_t c = in[i];
         if (c >= 0xD800 && c <= 0xDBFF && in[i + 1] >= 0xDC00 && in[i + 1] <= 0xDFFF) {
             c = 0x10000 + ((c - 0xD800) << 10) + (in[i + 1] - 0xDC00);
@@ -30,12 +28,9 @@ static int path_from_utf16(const uint16_t *in, char *out, size_t size)
         if (len + k + 1 > size) break;
         memcpy(out + len, buf, k);
         len += k;
-        out[len] = 0;
-        struct stat st;
-        if (stat(out, &st) == 0 && S_ISREG(st.st_mode)) best = len;
     }
-    out[best] = 0;
-    return best > 0;
+    out[len] = 0;
+    return len > 0;
 }
 
 static uint32_t le32(const unsigned char *p) { return p[0] | (p[1] << 8) | (p[2] << 16) | ((uint32_t)p[3] << 24); }
