@@ -20,9 +20,9 @@ namespace VegasScripts
 
         public static EnvelopePoint GetPointAtFrame(this EnvelopePoints points, long frame)
         {
-            // SingleOrDefault throws if more than one point falls in the same frame, which AddSafe
-            // can produce.
-            return points.SingleOrDefault(e => e.X.FrameCount == frame);
+            // Several points can fall in the same frame after AddSafe nudged one; the first is
+            // returned.
+            return points.FirstOrDefault(e => e.X.FrameCount == frame);
         }
     }
 }

@@ -69,6 +69,26 @@ namespace ProjectInterchange.Tests
             Assert.Equal(TestMedia.Video(), ((Media)bin.Single()).FilePath);
         }
 
+        /// <summary>
+        /// Two abutting audio clips whose level keyframes meet at frame 50: the second clip's
+        /// point is nudged into the same frame as the first's and the import still finds it there.
+        /// </summary>
+        [Fact]
+        public void ImportsLevelKeyframesThatMeetInOneFrame()
+        {
+            const string clip = @"<clipitem><name>tone.wav</name><start>{0}</start><end>{1}</end><in>0</in><out>50</out><file id=""tonefile""><name>tone.wav</name><pathurl>file://localhost{4}</pathurl></file>
+      <filter><effect><effectid>audiolevels</effectid><parameter><parameterid>level</parameterid><value>1</value><keyframe><when>0</when><value>{2}</value></keyframe><keyframe><when>50</when><value>{3}</value></keyframe></parameter></effect></filter></clipitem>";
+            string file = Path.Combine(TestMedia.NewFolder(), "meet.xml");
+            File.WriteAllText(file, @"<xmeml version=""5""><sequence><name>Seq</name><rate><timebase>25</timebase></rate><media><audio><track>"
+                + string.Format(clip, 0, 50, "1", "0.5", TestMedia.Wav()) + string.Format(clip, 50, 100, "0.5", "1", TestMedia.Wav()) + "</track></audio></media></sequence></xmeml>");
+            Vegas vegas = new Vegas();
+
+            new Fcp7Importer().Import(file, vegas, vegas.Project, s => { }, () => { }, () => { });
+
+            Envelope volume = vegas.Project.Tracks[0].Envelopes.FindByType(EnvelopeType.Volume);
+            Assert.Equal(new[] { "0:1", "0:1", "49:0.5", "50:0.5", "50:0.5", "99:1", "100:1" }, volume.Points.Select(p => p.X.FrameCount + ":" + p.Y));
+        }
+
         [Fact]
         public void RejectsAFileThatIsNotXmeml()
         {
