@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Web;
 
 namespace AafParserWrapper
 {
@@ -109,9 +108,9 @@ namespace AafParserWrapper
         StringBuilder result = new StringBuilder(1024);
         if (LoadClipPath(index, result, 1024, context) != 0)
           return null;
-        // The native path comes back URL-encoded; it is decoded here, so a literal '+' in the path
-        // becomes a space.
-        newClip.Path = HttpUtility.UrlDecode(result.ToString());
+        // The native path comes back URL-encoded; it is decoded here, and a literal '+' in the
+        // path stays as it is.
+        newClip.Path = Uri.UnescapeDataString(result.ToString());
         if (LoadClipName(index, result, 1024, context) != 0)
           return null;
         newClip.Name = result.ToString();
@@ -298,12 +297,20 @@ namespace AafParserWrapper
     IntPtr context;
     
     /// <summary>
-    /// If parsing throws, the object is never returned and the opened native context is not closed.
+    /// If parsing throws, the opened native context is closed before the exception leaves.
     /// </summary>
     public AafFile(string fileName)
     {
       context = AafParser.Instance.OpenAafFile(fileName);
-      AafParser.Instance.ParseFile(context);
+      try
+      {
+        AafParser.Instance.ParseFile(context);
+      }
+      catch
+      {
+        Dispose();
+        throw;
+      }
     }
     public bool IsPTFile()
     {

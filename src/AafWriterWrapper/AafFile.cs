@@ -14,11 +14,11 @@ namespace AafWriterWrapper
     public string Name { get; set; }
     public string Path
     {
-      // Returns a file URI built from the stored path; an empty path, set from a null value, makes
-      // Uri throw.
+      // Returns a file URI built from the stored path, or null for an empty path, set from a null
+      // value.
       get
       {
-        if (path != null)
+        if (!string.IsNullOrEmpty(path))
           return new Uri(path).AbsoluteUri;
        
         return null;
@@ -62,11 +62,11 @@ namespace AafWriterWrapper
       return tracks[(Int32)id];
     }
     /// <summary>
-    /// Throws if no track was ever added.
+    /// Zero if no track was ever added.
     /// </summary>
     public Int32 GetTracksCount()
     {
-      return tracks.Count;
+      return tracks == null ? 0 : tracks.Count;
     }
   }
 

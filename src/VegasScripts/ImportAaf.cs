@@ -348,7 +348,7 @@ namespace VegasScripts
                     NamedEvend prevClipEv = FindPreviousClipEvent(t, eventIdx, clips);
 
                     // set track volume if gain effect is over all clips in that track
-                    if ((vegTrack.Events.Count == trackClipsCnt) && (vegTrack.Length.FrameCount == ev.Duration))
+                    if ((vegTrack.Events.Count == trackClipsCnt) && (vegTrack.Length.FrameCount == GetFrameNum(ev.Duration, t.editRate, seqEditRate)))
                     {
                         (vegTrack as AudioTrack).Volume = vol;
                     }
@@ -578,9 +578,9 @@ namespace VegasScripts
         /// <returns>project frame rate</returns>
         private double GetEditRate(double tcFrameRate)
         {
-            // Truncates to an integer before matching, so 23.976 and 24 both give 23.98, and 29.97
+            // Rounds to an integer before matching, so 23.976 and 24 both give 23.98, and 29.97
             // and 30 both give 29.97. Any other rate aborts the import.
-            switch ((int)tcFrameRate)
+            switch ((int)Math.Round(tcFrameRate))
             {
                 case 24: 
                     return 23.98;
@@ -605,10 +605,9 @@ namespace VegasScripts
             if (frameRate != 0 && Math.Round(editRate) != Math.Round(frameRate))
             {
                 double frameNum = (time * frameRate) / editRate;
-                // This does not rescale the value. It adds one frame when the scaled value is
-                // fractional. For example, time 10 at 25 to 29.97 gives 11.988, which is
-                // fractional, so the result is 11.
-                ret = time + (((frameNum % 1) == 0) ? 0 : 1);
+                // The scaled value is rounded up to a whole frame. For example, time 10 at 25 to
+                // 29.97 gives 11.988, which is fractional, so the result is 12.
+                ret = (long)frameNum + (((frameNum % 1) == 0) ? 0 : 1);
             }
 
             return ret;

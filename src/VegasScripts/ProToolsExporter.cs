@@ -115,9 +115,9 @@ namespace VegasScripts
         {
             // If media is aif then no need to render PCM
             var audioStream = media.GetAudioStreamByIndex(0);
-            // AIFF media is passed on unchanged with no per-channel split, so its channel layout
-            // is kept as it is.
-            if (audioStream.FormatFourCCString == "AIFF")
+            // Mono AIFF media is passed on unchanged; other AIFF media is split per channel like
+            // any other format.
+            if (audioStream.FormatFourCCString == "AIFF" && audioStream.Channels == 1)
             {
                 return new List<Media> { media };
             }
@@ -190,7 +190,7 @@ namespace VegasScripts
             // Only events whose active take points at the original file are retargeted; events on
             // other takes still reference the unrendered media.
             var audioTrackEvents = myProject.Tracks.SelectMany(a => a.Events).
-                Where(a => a.MediaType == MediaType.Audio && a.ActiveTake.MediaPath == mediaFilePath);
+                Where(a => a.MediaType == MediaType.Audio && a.ActiveTake.MediaPath == mediaFilePath).ToList();
 
             foreach (var audioTrackEvent in audioTrackEvents)
             {
