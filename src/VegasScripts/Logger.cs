@@ -62,6 +62,7 @@ namespace VegasScripts
 
             // Modal, so the caller waits until the user closes the log.
             logDialog.ShowDialog();
+            logDialog.Dispose();
         }
 
         public void WriteLog()

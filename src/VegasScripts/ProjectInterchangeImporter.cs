@@ -88,12 +88,14 @@ namespace VegasScripts
             }
 
             // ask the user which project file to import
+            string fileName = null;
             if (DialogResult.OK == openDialog.ShowDialog())
             {
-                return Path.GetFullPath(openDialog.FileName);
+                fileName = Path.GetFullPath(openDialog.FileName);
             }
+            openDialog.Dispose();
 
-            return null;
+            return fileName;
         }
 
         private void CreateUndoBlock()
