@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml;
 using ScriptPortal.MediaSoftware;
 using ScriptPortal.MediaSoftware.Archive;
@@ -103,17 +102,7 @@ namespace ProjectInterchange.Tests
             pan.Points.Add(new EnvelopePoint(ProjectTimecode.FromFrames(project, 10), 0.4));
             TestMedia.AddEvent(track, media.GetAudioStreamByIndex(0), 0, 20);
             string output = Path.Combine(TestMedia.NewFolder(), "pan.xml");
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            XmlDocument doc;
-            try
-            {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                doc = Archive(vegas, "fcp7", output);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            XmlDocument doc = TestMedia.InCulture("de-DE", () => Archive(vegas, "fcp7", output));
 
             Assert.Empty(doc.SelectNodes("//bin[name='Generated']/children/*"));
             XmlElement[] keyframes = doc.SelectNodes("//clipitem[sourcetrack/trackindex='1']//effect[effectid='audiopan']//keyframe").Cast<XmlElement>().ToArray();

@@ -1,7 +1,5 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml;
 using ScriptPortal.Vegas;
 using Xunit;
@@ -61,17 +59,7 @@ namespace ProjectInterchange.Tests
             ev.VideoMotion.ScaleToFill = true;
             ev.VideoMotion.Keyframes[0].Bounds = new VideoMotionBounds(10, 10, 310, 10, 310, 230, 10, 230);
             string output = Path.Combine(TestMedia.NewFolder(), "comma.fcpxml");
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            XmlDocument doc;
-            try
-            {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                doc = Fcp7ExportTests.Archive(vegas, "fcpx", output);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            XmlDocument doc = TestMedia.InCulture("de-DE", () => Fcp7ExportTests.Archive(vegas, "fcpx", output));
 
             XmlElement sequence = (XmlElement)doc.SelectSingleNode("//sequence");
             Assert.Equal(new[] { "DF", "44.1k" }, new[] { sequence.GetAttribute("tcFormat"), sequence.GetAttribute("audioRate") });

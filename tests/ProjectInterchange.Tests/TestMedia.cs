@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using ScriptPortal.Vegas;
 
 namespace ProjectInterchange.Tests
@@ -72,6 +74,21 @@ namespace ProjectInterchange.Tests
             ev.AddTake(stream, true);
             ev.ActiveTake.Offset = ProjectTimecode.FromFrames(project, offset);
             return ev;
+        }
+
+        /// <summary>Runs the step with the thread's culture set to the named one, then restores it.</summary>
+        public static T InCulture<T>(string name, Func<T> step)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+                return step();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
