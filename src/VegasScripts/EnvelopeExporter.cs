@@ -125,7 +125,7 @@ namespace VegasScripts
 
                     endExtendedKeyframe= keyframe;
 
-                };
+                }
             }
             // Empty when the track has no envelope of this type or no point reaches into the
             // event.

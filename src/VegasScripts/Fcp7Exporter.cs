@@ -450,8 +450,7 @@ namespace VegasScripts
 
 			// This is inserted before logginginfo, which ExportClipItem has already written, so it
 			// sits beside masterclipid.
-			XmlElement xmlElement = AddChildBefore (eltClipItem, "subclipmasterid", "logginginfo");
-			xmlElement.InnerText = Path.GetFileName (((Subclip)stream.Parent).ParentMedia.FilePath);
+			AddChildBefore (eltClipItem, "subclipmasterid", "logginginfo").InnerText = Path.GetFileName (((Subclip)stream.Parent).ParentMedia.FilePath);
 		}
 		
 		/// <summary>
@@ -656,7 +655,7 @@ namespace VegasScripts
 			}
 			// An offline audio stream adds no audio tracks, even though the empty audio element
 			// has already been written.
-			if (audioStream != null && !((MediaStream)audioStream).IsOffline) {
+			if (audioStream != null && !audioStream.IsOffline) {
 				for (int i = 0; i < audioStream.Channels; i++) {
 					XmlElement eltMediaAudioTrack = XmlHelper.AddChild (eltMediaAudio, "track");
 					ExportMediaClipItem (eltMediaAudioTrack, audioStream, clipId++);
@@ -1025,7 +1024,7 @@ namespace VegasScripts
 
 				// Scale is the source size over the frame size, in percent. For example, a source
 				// width of 1920 and a frame width of 960 give 200.
-				float vidScale = ((float)hFlipPixels / (float)hFlipMaxPixels) * 100f;
+				float vidScale = (hFlipPixels / hFlipMaxPixels) * 100f;
 				if (eltScale == null) {
 					eltScale = ExportEffectParam (eltBasicMotionEffect, "Scale", "scale",
 							"0", "1000", null, vidScale.ToString (CultureInfo.InvariantCulture));
@@ -1966,9 +1965,8 @@ namespace VegasScripts
 				param["valueMin"] = "0";
 				param["valueMax"] = "100";
 				
-				double temp = ((OFXDoubleParameter)effectParam).Value
-					/ ((OFXDoubleParameter)effectParam).Max * 100;
-				((XmlElement)param["value"]).InnerText = temp.ToString (CultureInfo.InvariantCulture);
+				((XmlElement)param["value"]).InnerText = (((OFXDoubleParameter)effectParam).Value
+					/ ((OFXDoubleParameter)effectParam).Max * 100).ToString (CultureInfo.InvariantCulture);
 				break;
 			case "EffectSettingsSource":
 				ExportCenterParam ((OFXDouble2DParameter)effectParam, param);
@@ -2215,17 +2213,17 @@ namespace VegasScripts
 			Media media = stream.Parent;
 			XmlElement eltMedia = XmlHelper.AddChild (eltFile, "media");
 			VideoStream videoStream = media.GetVideoStreamByIndex (0);
-			if (media.HasVideo () && !((MediaStream)videoStream).IsOffline) {
+			if (media.HasVideo () && !videoStream.IsOffline) {
 				XmlElement eltMediaVideo = XmlHelper.AddChild (eltMedia, "video");
 				XmlHelper.ChildString (eltMediaVideo, "duration",
 				                       (media.IsSubclip () ? ((Subclip)media).ParentMedia.Length.FrameCount 
-				                        : ((MediaStream)videoStream).Length.FrameCount).ToString ());
+				                        : videoStream.Length.FrameCount).ToString ());
 				XmlElement eltMediaVideoSampleChar = XmlHelper.AddChild (eltMediaVideo, "samplecharacteristics");
 				XmlHelper.ChildString (eltMediaVideoSampleChar, "width", videoStream.Width.ToString ());
 				XmlHelper.ChildString (eltMediaVideoSampleChar, "height", videoStream.Height.ToString ());
 			}
 			AudioStream audioStream = media.GetAudioStreamByIndex (0);
-			if (media.HasAudio () && !((MediaStream)audioStream).IsOffline) {
+			if (media.HasAudio () && !audioStream.IsOffline) {
 				// Each audio channel becomes its own mono audio element.
 				for (int i = 0; i < audioStream.Channels; i++) {
 					XmlElement eltMediaAudio = XmlHelper.AddChild (eltMedia, "audio");

@@ -199,7 +199,7 @@ namespace VegasScripts
                 TrackType tType = GetTrackType(aafFile.GetClips(), t);
                 // track type determined by referenced clips
                 if (tType == TrackType.TRACK_UNKNOWN) continue;
-                bool isVideo = (tType == TrackType.TRACK_VIDEO) ? true : false;
+                bool isVideo = tType == TrackType.TRACK_VIDEO;
 
                 Track vegTrack = AddTrack(isVideo);
                 long transitionOvlp = 0;
@@ -300,7 +300,7 @@ namespace VegasScripts
                         {
                             Timecode fadeOutLen = ProjectTimecode.FromNanos(myProject, 0);
                             fadeOutLen.FrameCount = transitionDur;
-                            vegTrack.Events[(int)vegTrack.Events.Count - 1].FadeOut.Length = fadeOutLen;
+                            vegTrack.Events[vegTrack.Events.Count - 1].FadeOut.Length = fadeOutLen;
 
                             offset.FrameCount -= transitionDur;
                         }
@@ -357,7 +357,7 @@ namespace VegasScripts
                         && (prevClipEv.Duration == ev.Duration)
                         && (vol <= 1))
                     {
-                        (vegTrack.Events[(int)vegTrack.Events.Count - 1]).FadeIn.Gain = vol;
+                        vegTrack.Events[vegTrack.Events.Count - 1].FadeIn.Gain = vol;
                     }
                 }
 

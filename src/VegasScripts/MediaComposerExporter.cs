@@ -86,8 +86,8 @@ namespace VegasScripts
                 Int64 startInternal = media.GetFrameCountByMediaRate(mediaSubclip.Start);
                 // The length is read from the first video stream's parent, or else the first audio
                 // stream's, and is 0 when the subclip has neither.
-                var durationInternal = media.HasVideo() ? (Int64)media.GetFrameCountByMediaRate(((Subclip)media.GetVideoStreamByIndex(0).Parent).Length) :
-                        media.HasAudio() ? (Int64)media.GetFrameCountByMediaRate(((Subclip)media.GetAudioStreamByIndex(0).Parent).Length) : 0;
+                var durationInternal = media.HasVideo() ? media.GetFrameCountByMediaRate(((Subclip)media.GetVideoStreamByIndex(0).Parent).Length) :
+                        media.HasAudio() ? media.GetFrameCountByMediaRate(((Subclip)media.GetAudioStreamByIndex(0).Parent).Length) : 0;
 
                 this.aafExporter.AddSubClip(media.FilePath, parentMediaUri, durationInternal, startInternal, media.MediaID);
 
@@ -132,7 +132,7 @@ namespace VegasScripts
                     Info = new VideoTrackInfo
                     {
                         Width = (uint)videoStream.Width,
-                        Height = (uint)videoStream.Height / (uint)2
+                        Height = (uint)videoStream.Height / 2
                     }
                 };
 

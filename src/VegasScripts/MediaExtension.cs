@@ -48,7 +48,7 @@ namespace VegasScripts
                 return timecode.FrameCount;
             }
 
-            VideoStream stream = (VideoStream)media.GetVideoStreamByIndex(0);
+            VideoStream stream = media.GetVideoStreamByIndex(0);
             double streamFrameRate = stream.GetFrameRate();
             double vegasFrameRate = timecode.FrameRate;
 
