@@ -842,8 +842,7 @@ namespace VegasScripts
 			keyframes = EnvelopeRemap.Remap(trackEvent, keyframes, EnvelopeRemap.VegasToFCPVolumePointRemap);
 			List<XmlElement> keyFrames = keyframesToXML(keyframes);
 
-			// 3.98109 is the level maximum, written through double.ToString.
-			ExportEffectParam (eltAudioLevelsEffect, "Level", "level", "0", 3.98109.ToString(CultureInfo.InvariantCulture), keyFrames,
+			ExportEffectParam (eltAudioLevelsEffect, "Level", "level", "0", EnvelopeRemap.FCPAudioLevelMaxValue.ToString(CultureInfo.InvariantCulture), keyFrames,
 				trackVolume.ToString (CultureInfo.InvariantCulture));
 		}
 

@@ -90,7 +90,7 @@ namespace VegasScripts
         public void ExportFormat(XmlElement eltSequence, Project project)
         {
             ExportFormatDuration(eltSequence, project);
-            eltSequence.SetAttribute("format", "r1");
+            eltSequence.SetAttribute("format", FcpXResources.projectFormatId);
             eltSequence.SetAttribute("tcFormat",
                 project.Ruler.Format == RulerFormat.SmpteDrop ? "DF" : "NDF");
             ExportFormatAudioLayout(eltSequence, project);
@@ -108,7 +108,7 @@ namespace VegasScripts
         {
 
             XmlElement eltFormat = (XmlElement)
-                eltResources.SelectSingleNode("format[@id = \"r1\"]");
+                eltResources.SelectSingleNode("format[@id = \"" + FcpXResources.projectFormatId + "\"]");
             if (eltFormat == null)
             {
                 throw new Exception(FcpXExportRes.ErrorFrameDuration);
