@@ -170,12 +170,12 @@ namespace AafWriterWrapper
         /// </summary>
         /// <param name="trackEvent">Vegas TrackEvent</param>
         /// <param name="aafTrackId">AAFWriter track on which the effect will be applied</param> 
-        /// <param name="effectPrams">Speed effect to be written</param>
-        private void ExportSpeedEffect(TrackEvent trackEvent, int aafTrackId, double[] effectPrams)
+        /// <param name="effectParams">Speed effect to be written</param>
+        private void ExportSpeedEffect(TrackEvent trackEvent, int aafTrackId, double[] effectParams)
         {
             // The same array is passed both as the effect parameters and as the points; element 0
             // is the speed factor and element 1 is the offset compensation.
-            UInt32 retVal = ExporterExternals.AppendSpeedEffect(aafTrackId, trackEvent.IsVideo(), trackEvent.Length.FrameCount, effectPrams, effectPrams.Length, effectPrams, effectPrams.Length, context);
+            UInt32 retVal = ExporterExternals.AppendSpeedEffect(aafTrackId, trackEvent.IsVideo(), trackEvent.Length.FrameCount, effectParams, effectParams.Length, effectParams, effectParams.Length, context);
             if (retVal != 0)
             {
                 throw new Exception(AppendErrorCode("AppendEffect failed", (int)retVal));
@@ -280,19 +280,19 @@ namespace AafWriterWrapper
         private void ExportEffectInternal(TrackEvent trackEvent, int aafTrackId,
                                             List<Keyframe> keyframes, ExportEffectDelegate exportDelegate)
         {
-            double[] effectPrams = new double[keyframes.Count];
+            double[] effectParams = new double[keyframes.Count];
             double[] points = new double[keyframes.Count];
             int idx = 0;
             keyframes.ForEach(a =>
             {
-                effectPrams[idx] = a.value;
+                effectParams[idx] = a.value;
                 // Positions become a fraction of the event length, measured from the take offset.
                 // With offset 10, length 100 and a keyframe at 60, the position is 0.5. A
                 // zero-length event divides by zero here.
                 points[idx++] = (double)(a.when - trackEvent.ActiveTake.Offset.FrameCount) / (trackEvent.Length.FrameCount);
             });
 
-            UInt32 retVal = exportDelegate(aafTrackId, trackEvent.Length.FrameCount,effectPrams, effectPrams.Length, points, points.Length,context);
+            UInt32 retVal = exportDelegate(aafTrackId, trackEvent.Length.FrameCount,effectParams, effectParams.Length, points, points.Length,context);
             if (retVal != 0)
             {
                 throw new Exception(AppendErrorCode("AppendEffect failed", (int)retVal));
@@ -332,9 +332,9 @@ namespace AafWriterWrapper
             TrackEvent trackEvent = trackEvents[trackEventIdx];
 
 			//Check if speed effect is required
-            double[] effectPrams = new double[2];
-            effectPrams[0] = 1.0;  //speed factor
-            effectPrams[1] = 0;  //offset compensation (used by vegas speed change)
+            double[] effectParams = new double[2];
+            effectParams[0] = 1.0;  //speed factor
+            effectParams[1] = 0;  //offset compensation (used by vegas speed change)
 
             if (trackEvent.ActiveTake.Media.HasVideo())
             {
@@ -343,9 +343,9 @@ namespace AafWriterWrapper
                 // effect. For example, 25 fps media in a 50 fps project gives a factor of 2.
                 if (trackVideoMedia.FrameRate != this.frameRate)
                 {
-                    effectPrams[0] = this.frameRate / trackVideoMedia.FrameRate;
+                    effectParams[0] = this.frameRate / trackVideoMedia.FrameRate;
                     // NOTE: No DF -> NDF and NDF -> DF conversion!
-                    effectPrams[1] = trackEvent.ActiveTake.Offset.FrameCount % (int)(effectPrams[0] * 1001);
+                    effectParams[1] = trackEvent.ActiveTake.Offset.FrameCount % (int)(effectParams[0] * 1001);
                 }
                 else if (trackEvent.IsVideo())
                 {
@@ -354,7 +354,7 @@ namespace AafWriterWrapper
                         // A reversed subclip is only marked with speed -1 when the rates match; if
                         // they differ, the rate factor wins and LogIgnored reports the reverse as
                         // dropped.
-                        effectPrams[0] = -1;
+                        effectParams[0] = -1;
                     }
                 }
             }
@@ -472,9 +472,9 @@ namespace AafWriterWrapper
 
 			//Export speed effect
 			// ------------------------------------------------------------------------------------------------
-            if (effectPrams[0] != 1)
+            if (effectParams[0] != 1)
 			{
-                ExportSpeedEffect(trackEvent, trackId, effectPrams);
+                ExportSpeedEffect(trackEvent, trackId, effectParams);
 			}
 
             if (trackEvent.IsAudio() && (this.flags & AAFExportFlags.ExportAudioEffects) == AAFExportFlags.ExportAudioEffects)

@@ -23,16 +23,16 @@ namespace VegasScripts
 			// here, so every AddSequenceItem, AddSequenceMarker and AddSequenceRegion call must
 			// happen before this. Sequence items added afterwards would land in a detached element
 			// and never be written.
-			System.Xml.XmlTextWriter texWrt = new XmlTextWriter (outputFile, Encoding.UTF8);
-			texWrt.Formatting = Formatting.Indented;
-			texWrt.Indentation = 1;
-			texWrt.IndentChar = '\t';
+			System.Xml.XmlTextWriter writer = new XmlTextWriter (outputFile, Encoding.UTF8);
+			writer.Formatting = Formatting.Indented;
+			writer.Indentation = 1;
+			writer.IndentChar = '\t';
 			// The writer indents with one tab per level. XmlDocument.WriteTo streams the whole
 			// tree, including the leading xml processing instruction added in the constructor.
-			doc.WriteTo (texWrt);
+			doc.WriteTo (writer);
 			// Closing the writer flushes and releases the output file. An exception thrown by
 			// WriteTo skips this Close, so the file can stay open and partly written.
-			texWrt.Close ();
+			writer.Close ();
 		}
 
 		/// <summary>
@@ -776,39 +776,39 @@ namespace VegasScripts
 			// The graph values are source frames reached at the clip's in and out points, scaled
 			// by the playback rate. For example, an offset of 100, a length of 50 and a rate of 2
 			// give 200 and 300.
-			double graph1 = trackEvent.ActiveTake.Offset.FrameCount * trackEvent.PlaybackRate;
-			double graph2 = (trackEvent.ActiveTake.Offset + trackEvent.Length).FrameCount * trackEvent.PlaybackRate;
+			double graphIn = trackEvent.ActiveTake.Offset.FrameCount * trackEvent.PlaybackRate;
+			double graphOut = (trackEvent.ActiveTake.Offset + trackEvent.Length).FrameCount * trackEvent.PlaybackRate;
 			
 			// For reversed media, the graph is measured back from the end of the stream.
 			if (reversedPlayback) {
-				graph1 = videoStream.Length.FrameCount - graph1;
-				graph2 = videoStream.Length.FrameCount - graph2;
+				graphIn = videoStream.Length.FrameCount - graphIn;
+				graphOut = videoStream.Length.FrameCount - graphOut;
 			}
 			
-			graph1 = Math.Floor (graph1);
+			graphIn = Math.Floor (graphIn);
 			// The start is rounded down, and the end is rounded down after adding one, so the end
 			// keyframe covers the last frame.
-			graph2 = Math.Floor (graph2 + 1.0);
+			graphOut = Math.Floor (graphOut + 1.0);
 
-			XmlElement keyFrame = ExportKeyFrame (trackEvent.ActiveTake.Offset.FrameCount.ToString (),
-				graph1.ToString ());
-			XmlElement eltValue = doc.CreateElement ("speedkfin");
-			eltValue.InnerText = "TRUE";
-			keyFrame.AppendChild (eltValue);
-			keyFrames.Add (keyFrame);
+			XmlElement keyFrameIn = ExportKeyFrame (trackEvent.ActiveTake.Offset.FrameCount.ToString (),
+				graphIn.ToString ());
+			XmlElement eltSpeedKfIn = doc.CreateElement ("speedkfin");
+			eltSpeedKfIn.InnerText = "TRUE";
+			keyFrameIn.AppendChild (eltSpeedKfIn);
+			keyFrames.Add (keyFrameIn);
 			
-			XmlElement keyFrame2 = ExportKeyFrame ((trackEvent.ActiveTake.Offset.FrameCount + trackEvent.Length.FrameCount).ToString (), graph2.ToString ());
+			XmlElement keyFrameOut = ExportKeyFrame ((trackEvent.ActiveTake.Offset.FrameCount + trackEvent.Length.FrameCount).ToString (), graphOut.ToString ());
 			XmlElement eltSpeedKfOut = doc.CreateElement ("speedkfout");
 			eltSpeedKfOut.InnerText = "TRUE";
-			keyFrame2.AppendChild (eltSpeedKfOut);
+			keyFrameOut.AppendChild (eltSpeedKfOut);
 			XmlElement eltSpeedVirtualKf = doc.CreateElement ("speedvirtualkf");
 			eltSpeedVirtualKf.InnerText = "TRUE";
-			keyFrame2.AppendChild (eltSpeedVirtualKf);
-			keyFrames.Add (keyFrame2);
+			keyFrameOut.AppendChild (eltSpeedVirtualKf);
+			keyFrames.Add (keyFrameOut);
 
 			// valuemax is the larger endpoint, because in reverse the first value is the bigger
 			// one. The static value is the last frame when reversed and 0 when not.
-			XmlElement graphDictParam = ExportEffectParam (eltTimeRemapEffect, "graphdict", "graphdict", "0", Math.Max (graph1, graph2).ToString (), keyFrames,
+			XmlElement graphDictParam = ExportEffectParam (eltTimeRemapEffect, "graphdict", "graphdict", "0", Math.Max (graphIn, graphOut).ToString (), keyFrames,
 				reversedPlayback ? (videoStream.Length.FrameCount - 1L).ToString () : "0");
 			XmlElement eltGraphDictInterpol = doc.CreateElement ("interpolation");
 			XmlElement eltGraphDictInterpolName = doc.CreateElement ("name");
@@ -834,8 +834,8 @@ namespace VegasScripts
 		private void ExportAudioLevels (XmlElement eltClipItem, AudioEvent trackEvent)
 		{
 			XmlElement eltFilter = AddChildBefore (eltClipItem, "filter", "sourcetrack");
-			string mName = "audiolevels";
-			XmlElement eltAudioLevelsEffect = ExportEffect (eltFilter, "Audio Levels", mName, mName, mName, "audio");
+			string effectId = "audiolevels";
+			XmlElement eltAudioLevelsEffect = ExportEffect (eltFilter, "Audio Levels", effectId, effectId, effectId, "audio");
 			
 			double trackVolume = ((AudioTrack)trackEvent.Track).Volume*trackEvent.FadeIn.Gain;
 			var keyframes = EnvelopeExporter.TrackToClipBasedExport(trackEvent, EnvelopeType.Volume);
@@ -857,8 +857,8 @@ namespace VegasScripts
 		private void ExportAudioPan (XmlElement eltClipItem, AudioEvent trackEvent, int trackIdx)
 		{
 			XmlElement eltFilter = AddChildBefore (eltClipItem, "filter", "sourcetrack");
-			string mName = "audiopan";
-			XmlElement eltAudioPanEffect = ExportEffect (eltFilter, "Audio Pan", mName, mName, mName, "audio");			
+			string effectId = "audiopan";
+			XmlElement eltAudioPanEffect = ExportEffect (eltFilter, "Audio Pan", effectId, effectId, effectId, "audio");			
 			float trackPan = ((AudioTrack)trackEvent.Track).PanX;
 
 			// The static pan is corrected per output channel, with trackIdx passed so each channel
@@ -1211,9 +1211,9 @@ namespace VegasScripts
 		/// </summary>
 		private void ExportPanCrop (XmlElement eltClipItem, VideoEvent trackEvent)
 		{
-			PanCropExport vgsType = VegasCommon.GetPanCropExportType (trackEvent);
+			PanCropExport panCropType = VegasCommon.GetPanCropExportType (trackEvent);
 			PanCropExportDelegate exporter = null;
-			switch (vgsType) {
+			switch (panCropType) {
 			case PanCropExport.Scale:
 				exporter = new PanCropExportDelegate (ExportPanCropScale);
 				break;
@@ -2054,13 +2054,13 @@ namespace VegasScripts
 				effect["name"] = effect["id"] = "Fade In Fade Out Dissolve";
 				effect["category"] = "Dissolve";
 				
-				XmlElement eltValue = doc.CreateElement ("value");
-				eltValue.InnerText = 50.ToString ();
-				((List<XmlElement>)effect["params"]).Add (ExportParameter ("threshold", "Threshold", eltValue, 0.ToString(), 100.ToString()));
+				XmlElement eltThresholdValue = doc.CreateElement ("value");
+				eltThresholdValue.InnerText = 50.ToString ();
+				((List<XmlElement>)effect["params"]).Add (ExportParameter ("threshold", "Threshold", eltThresholdValue, 0.ToString(), 100.ToString()));
 
-				XmlElement eltValue2 = doc.CreateElement ("value");
-				eltValue2.InnerText = 100.ToString ();
-				((List<XmlElement>)effect["params"]).Add (ExportParameter ("soft", "Soft", eltValue2, 0.ToString(), 100.ToString()));
+				XmlElement eltSoftValue = doc.CreateElement ("value");
+				eltSoftValue.InnerText = 100.ToString ();
+				((List<XmlElement>)effect["params"]).Add (ExportParameter ("soft", "Soft", eltSoftValue, 0.ToString(), 100.ToString()));
 			}
 			
 			// The element order inside effect comes from these steps: name and ids,

@@ -196,10 +196,10 @@ namespace VegasScripts
                 offset.FrameCount = 0;
                 // Tracks whose events reference no known clip track are skipped entirely and get
                 // no project track.
-                TrackType tType = GetTrackType(aafFile.GetClips(), t);
+                TrackType trackType = GetTrackType(aafFile.GetClips(), t);
                 // track type determined by referenced clips
-                if (tType == TrackType.TRACK_UNKNOWN) continue;
-                bool isVideo = tType == TrackType.TRACK_VIDEO;
+                if (trackType == TrackType.TRACK_UNKNOWN) continue;
+                bool isVideo = trackType == TrackType.TRACK_VIDEO;
 
                 Track vegTrack = AddTrack(isVideo);
                 long transitionOvlp = 0;

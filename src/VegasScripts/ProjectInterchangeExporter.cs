@@ -175,7 +175,7 @@ namespace VegasScripts
                     HandleInvokedInternal(ArchiveTypeRegistry.Instance["fcpx"]);
                 };
 
-            // The registry entries are filled here, before commandList2 reads them. The older
+            // The registry entries are filled here, before archiveCommands reads them. The older
             // commands' handlers look the type up only when invoked.
             ArchiveTypeRegistry.Instance["premiere"] = new ArchiveType(this)
             {
@@ -214,14 +214,14 @@ namespace VegasScripts
             };
 
             CustomCommand[]
-                commandList = new CustomCommand[]
+                oldCommands = new CustomCommand[]
                 {
                     cmdCommandExportFCP7,
                     cmdCommandExportADBE,
                     cmdCommandExportFCPX
                 };
             // The older commands are kept off the toolbar, menus and key bindings.
-            foreach (CustomCommand command in commandList)
+            foreach (CustomCommand command in oldCommands)
             {
                 command.CanAddToToolbar = false;
                 command.CanAddToMenu = false;
@@ -229,7 +229,7 @@ namespace VegasScripts
             }
 
             CustomCommand[]
-                commandList2 = new CustomCommand[]
+                archiveCommands = new CustomCommand[]
                 {
                     new ArchiveCommand(
                         myVegas,
@@ -264,9 +264,9 @@ namespace VegasScripts
 
             if (!useOldCmds)
             {
-                return commandList2;
+                return archiveCommands;
             }
-            return commandList;
+            return oldCommands;
         }
 
         XmlSettings GetGlobalSettings()
