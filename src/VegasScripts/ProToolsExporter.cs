@@ -178,7 +178,7 @@ namespace VegasScripts
             // they are released before the exception leaves.
             if (isCanceled)
             {
-                throw new Exception("cancelled");
+                throw new Exception(ProjectInterchangeExporter.ExportCancelledExceptionMsg);
             }
 
             foreach (string newMediaPath in renderedMedias.Values)
